@@ -1,10 +1,8 @@
 using System;
 using System.Activities;
 using System.Activities.Persistence;
-using System.Activities.XamlIntegration;
 using System.Activities.Validation;
 using System.Activities.Expressions;
-using System.Xaml;
 
 namespace BPM.NET.Activities
 {

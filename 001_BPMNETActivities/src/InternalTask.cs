@@ -132,10 +132,10 @@ namespace BPM.NET.Activities
             TaskOutcome outcome = (TaskOutcome)state;
             BusinessProcessExtension bpe = context.GetExtension<BusinessProcessExtension>();
             var taskId = context.GetValue(this.currentTaskId);
-            if (outcome.Action == TaskAction.Complete)
+            if (outcome.Action == TaskAction.Submit)
             {
                 Task<TIn, TOut> task = (Task<TIn, TOut>)this.ActivityBase;
-                // Complete expects Content as a serialized string of TOut; other actions cast
+                // Submit expects Content as a serialized string of TOut; other actions cast
                 // Content to string or DateTime.
                 TOut taskDataOut = PersistanceHelper.Deserialize<TOut>((string)outcome.Content);
                 context.SetValue(task.TaskDataOut, taskDataOut);
@@ -151,7 +151,7 @@ namespace BPM.NET.Activities
                     this.ScheduleTransitions(context);
                 }
             }
-            else if (outcome.Action == TaskAction.ChangeAssignedGroup)
+            else if (outcome.Action == TaskAction.AssignToGroup)
             {
                 foreach (HumanTask humanTask in bpe.Tasks)
                 {
@@ -164,7 +164,7 @@ namespace BPM.NET.Activities
                     }
                 }
             }
-            else if (outcome.Action == TaskAction.ChangeAssignedUser)
+            else if (outcome.Action == TaskAction.AssignToUser)
             {
                 foreach (HumanTask humanTask in bpe.Tasks)
                 {

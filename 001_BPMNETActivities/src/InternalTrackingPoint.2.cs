@@ -2,7 +2,6 @@ using System;
 using System.Activities;
 using System.Activities.Persistence;
 using BPM.NET.Activities.Tracking;
-using System.Activities.XamlIntegration;
 using System.ComponentModel;
 using System.Activities.Validation;
 

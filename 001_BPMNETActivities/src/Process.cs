@@ -403,8 +403,8 @@ namespace BPM.NET.Activities
                             else
                             {
                                 // Resuming with null passes no state id to the swimlanes.
-                                foreach (var bookmark in processState.SwimlanesBookmark)
-                                    context.ResumeBookmark(bookmark.Value, null);
+                                foreach (var swimlaneBookmark in processState.SwimlanesBookmark)
+                                    context.ResumeBookmark(swimlaneBookmark.Value, null);
                                 //This is a time out bookmark since this is the only end activity with no preceding split reachable from the current swimlane. So we just resume all the
                                 //bookmarks to get the swim lanes going
                            }

@@ -1,6 +1,5 @@
 using System.Activities;
 using System.Activities.Persistence;
-using System.Activities.XamlIntegration;
 using System.ComponentModel;
 using System.Activities.Validation;
 

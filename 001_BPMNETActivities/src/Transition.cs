@@ -1,7 +1,6 @@
 using System.Activities;
 using System.Activities.Validation;
 using System.ComponentModel;
-using System.Xaml;
 
 namespace BPM.NET.Activities
 {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.Xml;
+using System.Xml.Serialization;
 
 namespace BPM.NET.Activities.Persistance
 {
@@ -17,6 +19,51 @@ namespace BPM.NET.Activities.Persistance
         [EnumMember()] AssignToGroup,
         [EnumMember()] ChangeDueDate,
         [EnumMember()] Submit
+    }
+
+   /// <summary>
+   /// A task waiting for a person; the serialized input is written into the XML as CDATA.
+   /// </summary>
+   [DataContract]
+   public class HumanTask
+    {
+        [DataMember] public Guid Id { get; set; }
+        [DataMember] public string ActivityId { get; set; }
+        [DataMember] public string TaskName { get; set; }
+        [DataMember] public DateTime CreatedDate { get; set; }
+        [DataMember] public string AssignedUser { get; set; }
+        [DataMember] public string AssignedGroup { get; set; }
+        [DataMember] public DateTime? DueDate { get; set; }
+        [DataMember] [XmlIgnore] public string ContentValue { get; set; }
+        [DataMember] public string ModifiedBy { get; set; }
+        [DataMember] public DateTime? ModifiedDate { get; set; }
+
+        public XmlCDataSection Content
+        {
+            get { return new XmlDocument().CreateCDataSection(ContentValue); }
+            set { ContentValue = value == null ? null : value.Value; }
+        }
+    }
+
+   /// <summary>
+   /// What the host resumes a task's bookmark with.
+   /// </summary>
+   [DataContract]
+   public class TaskOutcome
+    {
+        [DataMember] public TaskAction Action { get; set; }
+        [DataMember] public object Content { get; set; }
+        [DataMember] public string User { get; set; }
+    }
+
+   /// <summary>
+   /// The tasks of one workflow instance.
+   /// </summary>
+   [DataContract]
+   public class InstanceHumanTasks
+    {
+        [DataMember] public Guid InstanceId { get; set; }
+        [DataMember] public IList<HumanTask> HumanTasks { get; set; }
     }
 }
 

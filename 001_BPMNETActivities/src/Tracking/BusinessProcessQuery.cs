@@ -1,7 +1,6 @@
 using System.Activities;
 using System.Activities.Tracking;
 using System.Activities.Persistence;
-using System.Activities.XamlIntegration;
 using System.Activities.Validation;
 
 namespace BPM.NET.Activities.Tracking
