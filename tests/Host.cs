@@ -68,3 +68,59 @@ namespace BPM.NET.Activities.Tests
         }
     }
 }
+
+namespace BPM.NET.Activities.Tests
+{
+    /// <summary>
+    /// A body of the test's own that waits until the host resumes the bookmark of its name.
+    /// </summary>
+    public class Wait : NativeActivity
+    {
+        private readonly string name;
+
+        public Wait(string name)
+        {
+            this.name = name;
+        }
+
+        protected override bool CanInduceIdle
+        {
+            get { return true; }
+        }
+
+        protected override void Execute(NativeActivityContext context)
+        {
+            context.CreateBookmark(this.name, (c, bookmark, value) => { });
+        }
+    }
+
+    /// <summary>
+    /// Builds processes from the library's classes.
+    /// </summary>
+    public static class Build
+    {
+        public static Process Process(params ActivityBase[] activities)
+        {
+            var lane = new Swimlane();
+            foreach (ActivityBase activity in activities)
+            {
+                lane.Activities.Add(activity);
+            }
+            var process = new Process();
+            process.Swimlanes.Add(lane);
+            return process;
+        }
+
+        public static Transition Link(ActivityBase source, ActivityBase target, Activity<bool> condition = null)
+        {
+            var transition = new Transition { Target = target, Condition = condition };
+            source.Transitions.Add(transition);
+            return transition;
+        }
+
+        public static State State(string name, IList<string> log)
+        {
+            return new State { DisplayName = name, Body = new Step(name, log) };
+        }
+    }
+}

@@ -90,11 +90,13 @@ namespace System.Activities
     }
 
     /// <summary>
-    /// One queue of work items, run in order on the caller's thread until it is empty.
+    /// One list of work items, run on the caller's thread until it is empty. The newest item runs
+    /// first, as in the runtime's scheduler, so a child's completion callback runs before the
+    /// siblings its parent scheduled earlier have started.
     /// </summary>
     internal sealed class WorkflowExecutor
     {
-        private readonly Queue<KeyValuePair<ActivityInstance, Action<ActivityInstance>>> queue = new Queue<KeyValuePair<ActivityInstance, Action<ActivityInstance>>>();
+        private readonly Stack<KeyValuePair<ActivityInstance, Action<ActivityInstance>>> work = new Stack<KeyValuePair<ActivityInstance, Action<ActivityInstance>>>();
         internal WorkflowApplication host;
         internal readonly ActivityInstance root;
 
@@ -122,16 +124,16 @@ namespace System.Activities
         internal void Enqueue(ActivityInstance instance, Action<ActivityInstance> work)
         {
             instance.pendingWork++;
-            this.queue.Enqueue(new KeyValuePair<ActivityInstance, Action<ActivityInstance>>(instance, work));
+            this.work.Push(new KeyValuePair<ActivityInstance, Action<ActivityInstance>>(instance, work));
         }
 
         internal void Run()
         {
             try
             {
-                while (this.queue.Count > 0)
+                while (this.work.Count > 0)
                 {
-                    var item = this.queue.Dequeue();
+                    var item = this.work.Pop();
                     ActivityInstance instance = item.Key;
                     instance.pendingWork--;
                     if (instance.completed)
@@ -147,7 +149,7 @@ namespace System.Activities
             }
             catch (Exception exception)
             {
-                this.queue.Clear();
+                this.work.Clear();
                 this.root.completed = true;
                 this.host.OnCompleted(ActivityInstanceState.Faulted, exception);
             }
@@ -159,7 +161,7 @@ namespace System.Activities
             instance.State = state;
             if (instance.parent == null)
             {
-                this.queue.Clear();
+                this.work.Clear();
                 this.host.OnCompleted(state, null);
                 return;
             }
