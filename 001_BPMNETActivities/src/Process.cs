@@ -575,6 +575,12 @@ namespace BPM.NET.Activities
         /// </summary>
         private static void MarkStatePrecedingSplit(NativeActivityMetadata metadata, Transition transition)
         {
+            // A transition without a target has nothing to mark; ValidateTransitions reports it.
+            if (transition.Target == null)
+            {
+                return;
+            }
+
             var isSourceSplit = transition.Source is Split;
             var isSourceJoin = transition.Source is Join;
             if (isSourceSplit)
@@ -591,7 +597,8 @@ namespace BPM.NET.Activities
                         metadata.AddValidationError(
                             string.Format(
                                 CultureInfo.CurrentCulture,
-                                SR.JoinMustHavePrecedingSplit));
+                                SR.JoinMustHavePrecedingSplit,
+                                transition.Source.DisplayName));
                     }
                     else
                     {
