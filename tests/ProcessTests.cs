@@ -76,33 +76,14 @@ namespace BPM.NET.Activities.Tests
             Assert.Equal(new[] { expected }, log);
         }
 
-        [Fact]
-        public void JoinRunsOnceAfterEveryBranchOfTheSplit()
-        {
-            var start = new Start();
-            var split = new Split();
-            var left = Build.State("left", log);
-            var right = Build.State("right", log);
-            var join = new Join { Entry = new Step("join", log) };
-            var after = Build.State("after", log);
-            var end = new End();
-            Build.Link(start, split);
-            Build.Link(split, left);
-            Build.Link(split, right);
-            Build.Link(left, join);
-            Build.Link(right, join);
-            Build.Link(join, after);
-            Build.Link(after, end);
-
-            var result = Host.Run(Build.Process(start, split, left, right, join, after, end));
-
-            Assert.Equal(ActivityInstanceState.Closed, result.CompletionState);
-            Assert.Equal(new[] { "left", "right" }, log.Take(2).OrderBy(s => s));
-            Assert.Equal(new[] { "join", "after" }, log.Skip(2));
-        }
-
-        [Fact]
-        public void EndInsideASplitBranchCountsAsThatBranchArriving()
+        /// <summary>
+        /// Both branches reach the join, or one ends at an End inside its branch, which counts as
+        /// that branch arriving.
+        /// </summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void JoinRunsOnceAfterEveryBranchOfTheSplit(bool rightBranchEnds)
         {
             var start = new Start();
             var split = new Split();
@@ -116,7 +97,7 @@ namespace BPM.NET.Activities.Tests
             Build.Link(split, left);
             Build.Link(split, right);
             Build.Link(left, join);
-            Build.Link(right, branchEnd);
+            Build.Link(right, rightBranchEnds ? (ActivityBase)branchEnd : join);
             Build.Link(join, after);
             Build.Link(after, end);
 

@@ -253,6 +253,13 @@ namespace BPM.NET.Activities
                     this.internalActivities.Add(activity.InternalActivity);
                     this.internalActivityActions.Add(execSwimlanceAction);
                 }
+                else
+                {
+                    // An unreachable activity keeps its slot, so the index taken from a state id
+                    // still finds its own activity.
+                    this.internalActivities.Add(null);
+                    this.internalActivityActions.Add(null);
+                }
             }
         }
 
