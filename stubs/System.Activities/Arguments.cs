@@ -25,8 +25,6 @@ namespace System.Activities
             Type argumentType = direction == ArgumentDirection.In ? typeof(InArgument<>) : typeof(OutArgument<>);
             return (Argument)Activator.CreateInstance(argumentType.MakeGenericType(type));
         }
-
-        public abstract object Get(ActivityContext context);
     }
 
     public abstract class InArgument : Argument
@@ -36,7 +34,7 @@ namespace System.Activities
         /// </summary>
         public ActivityWithResult Expression { get; set; }
 
-        public override object Get(ActivityContext context)
+        public object Get(ActivityContext context)
         {
             return this.Expression == null ? null : this.Expression.EvaluateInPlace(context.instance);
         }
@@ -135,11 +133,6 @@ namespace System.Activities
             {
                 this.variable.Set(context, value);
             }
-        }
-
-        public override object Get(ActivityContext context)
-        {
-            return this.isResult ? context.instance.result : this.variable == null ? null : (object)this.variable.Get(context);
         }
 
         public static implicit operator OutArgument<T>(Variable<T> variable)
