@@ -108,6 +108,55 @@ namespace BPM.NET.Activities.Tests
             Assert.Equal(new[] { "join", "after" }, log.Skip(2));
         }
 
+        /// <summary>
+        /// The second condition holds and is evaluated first; the first fails last.
+        /// </summary>
+        [Fact]
+        public void SplitTakesOnlyTheBranchesWhoseConditionHeld()
+        {
+            var start = new Start();
+            var split = new Split();
+            var left = Build.State("left", log);
+            var right = Build.State("right", log);
+            var fallback = Build.State("fallback", log);
+            var join = new Join { Entry = new Step("join", log) };
+            var end = new End();
+            Build.Link(start, split);
+            Build.Link(split, left, new LambdaValue<bool>(c => false));
+            Build.Link(split, right, new LambdaValue<bool>(c => true));
+            Build.Link(split, fallback);
+            foreach (var state in new[] { left, right, fallback })
+            {
+                Build.Link(state, join);
+            }
+            Build.Link(join, end);
+
+            var result = Host.Run(Build.Process(start, split, left, right, fallback, join, end));
+
+            Assert.Equal(ActivityInstanceState.Closed, result.CompletionState);
+            Assert.Equal(new[] { "right", "join" }, log);
+        }
+
+        [Fact]
+        public void BranchStraightToTheJoinStillLetsTheOtherBranchesRun()
+        {
+            var start = new Start();
+            var split = new Split();
+            var branch = Build.State("branch", log);
+            var join = new Join { Entry = new Step("join", log) };
+            var end = new End();
+            Build.Link(start, split);
+            Build.Link(split, join);
+            Build.Link(split, branch);
+            Build.Link(branch, join);
+            Build.Link(join, end);
+
+            var result = Host.Run(Build.Process(start, split, branch, join, end));
+
+            Assert.Equal(ActivityInstanceState.Closed, result.CompletionState);
+            Assert.Equal(new[] { "branch", "join" }, log);
+        }
+
         [Fact]
         public void EachSwimlaneEntersWhenItFirstGetsWorkAndExitsWhenTheProcessEnds()
         {
@@ -132,15 +181,15 @@ namespace BPM.NET.Activities.Tests
             Assert.Equal(new[] { "first exit", "second exit" }, log.Skip(3).OrderBy(s => s));
         }
 
-        private Process TriggeredState(TimeSpan delay)
+        private Process TriggeredState(TimeSpan delay, Activity<bool> condition = null)
         {
             var start = new Start();
-            var waiting = new State { Body = new Wait("body") };
+            var waiting = new State { Body = new Wait("body"), Exit = new Step("waiting exit", log) };
             var triggered = Build.State("triggered", log);
             var ordinary = Build.State("ordinary", log);
             var end = new End();
             Build.Link(start, waiting);
-            Build.Link(waiting, ordinary);
+            Build.Link(waiting, ordinary, condition);
             waiting.Triggers.Add(new Trigger
             {
                 TriggerType = TriggerType.Timer,
@@ -161,7 +210,7 @@ namespace BPM.NET.Activities.Tests
             var result = host.Wait();
 
             Assert.Equal(ActivityInstanceState.Closed, result.CompletionState);
-            Assert.Equal(new[] { "triggered" }, log);
+            Assert.Equal(new[] { "waiting exit", "triggered" }, log);
         }
 
         [Fact]
@@ -173,7 +222,23 @@ namespace BPM.NET.Activities.Tests
             host.Application.ResumeBookmark("body", null);
 
             Assert.Equal(ActivityInstanceState.Closed, host.Result.CompletionState);
-            Assert.Equal(new[] { "ordinary" }, log);
+            Assert.Equal(new[] { "waiting exit", "ordinary" }, log);
+        }
+
+        /// <summary>
+        /// A state with triggers may have only conditional transitions; when none holds it exits
+        /// and the process waits.
+        /// </summary>
+        [Fact]
+        public void BodyThatFinishesFirstWithNoConditionHoldingExitsTheState()
+        {
+            var host = new Host(this.TriggeredState(TimeSpan.FromMinutes(10), new LambdaValue<bool>(c => false)));
+
+            host.Application.Run();
+            host.Application.ResumeBookmark("body", null);
+
+            Assert.Null(host.Result);
+            Assert.Equal(new[] { "waiting exit" }, log);
         }
     }
 }

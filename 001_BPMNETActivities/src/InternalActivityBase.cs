@@ -127,8 +127,9 @@ namespace BPM.NET.Activities
                 else
                 {
                     // Only when every condition came back false do the unconditional transitions
-                    // serve as the fallback.
-                    if (currentlyRunning == 0)
+                    // serve as the fallback; a split whose conditions held leaves by those now,
+                    // any other activity already has.
+                    if (currentlyRunning == 0 && (this is InternalSplit || this.takenConditionalTransitions.Get(context) == null))
                     {
                         this.TakeTransition(context, null);
                     }
@@ -267,10 +268,14 @@ namespace BPM.NET.Activities
             //   for the purpose fo calling prepare for exit
             if (passedActivity == null)
             {
-                IEnumerable<InternalTransition> nonConditionalTransitions = this.internalTransitions.Where(p => p.IsConditional == false);
-                foreach (InternalTransition transition in nonConditionalTransitions)
+                // The unconditional transitions are the fallback, taken only when no condition held.
+                if (takenConditionalTransitions.Get(context) == null)
                 {
-                    this.AddTransitionToResult(context, transition);
+                    IEnumerable<InternalTransition> nonConditionalTransitions = this.internalTransitions.Where(p => p.IsConditional == false);
+                    foreach (InternalTransition transition in nonConditionalTransitions)
+                    {
+                        this.AddTransitionToResult(context, transition);
+                    }
                 }
             }
             else
@@ -288,7 +293,8 @@ namespace BPM.NET.Activities
                 }
             }
 
-            var takenTransitions = takenConditionalTransitions.Get(context);
+            // With none taken the result is empty, and the activity exits with nowhere to go.
+            var takenTransitions = takenConditionalTransitions.Get(context) ?? new Collection<InternalTransition>();
         
             // Targets are joined in the order the transitions were taken, so the composite id
             // depends on completion order.

@@ -360,13 +360,13 @@ namespace BPM.NET.Activities
                         // and goes on to run the join.
                         int numBranches = this.UpdateRunningSplits(context, internalActivity.PrecedingSplit);
 
-                        // Break also skips any remaining children of this finished state, not just
-                        // the join.
+                        // Continue skips only the join; the other children of this finished state
+                        // still run.
                         if (numBranches > 0)
                         {
                             // other branches of the split
-                            // are still running, so stop here
-                            break;
+                            // are still running, so the join waits
+                            continue;
                         }
                     }
 
