@@ -67,7 +67,9 @@ namespace BPM.NET.Activities
 			// activity in the lane.
 			metadata.SetVariablesCollection(swimlane.Variables);
 
-			metadata.AddArgument(new RuntimeArgument("InternalActivityId", InternalActivityId.ArgumentType, ArgumentDirection.In));
+			RuntimeArgument internalActivityIdArgument = new RuntimeArgument("InternalActivityId", InternalActivityId.ArgumentType, ArgumentDirection.In);
+			metadata.Bind(InternalActivityId, internalActivityIdArgument);
+			metadata.AddArgument(internalActivityIdArgument);
 
 
 			// Each lane activity must be a child of this activity before ScheduleInternalActivity

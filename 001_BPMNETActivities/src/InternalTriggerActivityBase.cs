@@ -80,9 +80,9 @@ namespace BPM.NET.Activities
         protected override void OnEntryComplete(NativeActivityContext context, ActivityInstance instance)
         {
             TriggerActivityBase triggerActivityBase = (TriggerActivityBase)this.ActivityBase;
-            // Filters on TriggerType only, so a typed trigger whose Event is null is still
-            // scheduled here.
-            var childTriggers = triggerActivityBase.Triggers.Where(p => p.TriggerType.HasValue).ToList();
+            // The same filter as CacheMetadata, so only the registered trigger events are
+            // scheduled.
+            var childTriggers = triggerActivityBase.Triggers.Where(p => p.TriggerType.HasValue && (p.Event != null)).ToList();
        
             foreach (Trigger trigger in childTriggers)
             {
