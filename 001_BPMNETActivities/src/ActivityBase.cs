@@ -218,7 +218,7 @@ namespace BPM.NET.Activities
         {
             // Looks the resource up in the current UI thread culture, so display names follow the
             // caller's locale.
-            return SR.ResourceManager.GetString(name, CultureInfo.CurrentCulture);
+            return SR.ResourceManager.GetString(name, CultureInfo.CurrentUICulture);
         }
     }
 }

@@ -90,12 +90,12 @@ namespace BPM.NET.Activities
             {
                 // Clamps to 1753-01-01..9999-12-31, the range of SQL Server datetime; e.g. year
                 // 1600 becomes 1753-01-01.
-                if (dueDate.Value.Year <= 1753)
+                if (dueDate.Value < new DateTime(1753, 1, 1))
                 {
                     dueDate = new DateTime(1753, 1, 1);
                 }
 
-                if (dueDate.Value.Year >= 9999)
+                if (dueDate.Value > new DateTime(9999, 12, 31))
                 {
                     dueDate = new DateTime(9999, 12, 31);
                 }

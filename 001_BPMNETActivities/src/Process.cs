@@ -85,7 +85,7 @@ namespace BPM.NET.Activities
 
         public Process()
         {
-            this.DisplayName = SR.ResourceManager.GetString("Process", CultureInfo.CurrentCulture);
+            this.DisplayName = SR.ResourceManager.GetString("Process", CultureInfo.CurrentUICulture);
             this.internalActivities = new Collection<InternalActivityBase>();
             this.internalActivityActions = new Collection<ActivityAction<string>>();
             this.activitiesOfAllSwimlanes = new Collection<ActivityBase>();
@@ -178,10 +178,10 @@ namespace BPM.NET.Activities
             this.TraverseViaTransitions((m, state) => Process.ValidateTransitions(metadata, state), null, metadata);
 
             this.PassNumber++;
-            checkReached = true;
-            // With checkReached set, only reachable states get validated and restamped.
-            // Transitions of states the walk did not reach are still checked, so a stray
-            // transition is reported even when its state is unreachable.
+            checkReached = false;
+            // ValidateStates skips unreachable states itself. Transitions of states the walk did
+            // not reach are checked here, so a stray transition is reported even when its state is
+            // unreachable.
             this.TraverseStates(
                 Process.ValidateStates,
                 (m, state) =>

@@ -31,7 +31,7 @@ namespace BPM.NET.Activities
         {
             // The default name comes from resources for the current UI culture, so it varies with
             // the culture.
-            this.DisplayName = SR.ResourceManager.GetString("Swimlane", CultureInfo.CurrentCulture);
+            this.DisplayName = SR.ResourceManager.GetString("Swimlane", CultureInfo.CurrentUICulture);
         }
 
         #endregion

@@ -37,9 +37,8 @@ namespace BPM.NET.Activities
 		/// </summary>
 		public Trigger()
 		{
-			// Looked up under the thread's CurrentCulture, unlike the SR properties, which use
-			// SR.Culture or else CurrentUICulture.
-			DisplayName = SR.ResourceManager.GetString("Trigger", CultureInfo.CurrentCulture);
+			// Looked up under the thread's CurrentUICulture, as the other display names are.
+			DisplayName = SR.ResourceManager.GetString("Trigger", CultureInfo.CurrentUICulture);
 		}
 
 		/// <summary>
