@@ -129,6 +129,8 @@ namespace BPM.NET.Activities.Tests
             Assert.Equal(3, this.repository.GetAllTasksCount(null));
             Assert.Equal(1, this.repository.GetUserTasksCount("bob", null));
             Assert.Equal(2, this.repository.GetGroupsTasksCount(groups, null));
+            Assert.Empty(this.repository.GetGroupsTasks(new List<string>(), null));
+            Assert.Equal(0, this.repository.GetGroupsTasksCount(new List<string>(), null));
         }
 
         [Fact]

@@ -353,6 +353,11 @@ namespace SqlServerStandIn
             ushort finalStatus = 0;
             try
             {
+                // SQLite takes an empty IN list, SQL Server's grammar does not.
+                if (Regex.IsMatch(sql, @"\bin\s*\(\s*\)", RegexOptions.IgnoreCase))
+                {
+                    throw new InvalidOperationException("Incorrect syntax near ')'.");
+                }
                 lock (db)
                 {
                     using (SqliteCommand command = db.CreateCommand())

@@ -269,6 +269,10 @@ namespace BPM.NET.Activities.Persistance.Repository
         {
             List<TblHumanTask> result = new List<TblHumanTask>();
 
+            // SQL has no empty IN list; no groups match no tasks.
+            if (assignedGroups.Count == 0)
+                return ConvertTbl(result);
+
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 conn.Open();
@@ -397,6 +401,10 @@ namespace BPM.NET.Activities.Persistance.Repository
 
         public override int GetGroupsTasksCount(IList<string> assignedGroups, DateTime? dueDate)
         {
+            // SQL has no empty IN list; no groups match no tasks.
+            if (assignedGroups.Count == 0)
+                return 0;
+
             using (SqlConnection conn = new SqlConnection(connectionString))
             {
                 conn.Open();
