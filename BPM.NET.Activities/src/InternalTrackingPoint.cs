@@ -1,105 +1,79 @@
 using System;
 using System.Activities;
-using System.Activities.Tracking;
+using System.Activities.Persistence;
+using BPM.NET.Activities.Tracking;
+using System.ComponentModel;
 using System.Activities.Validation;
-using System.Globalization;
-using System.Reflection;
 
 namespace BPM.NET.Activities
 {
-	internal class InternalTrackingPoint<T> : InternalActivityBase
-	{
-		public InternalTrackingPoint(TrackingPoint<T> trackingPoint)
-			: base(trackingPoint)
-		{
-		}
+    internal class InternalTrackingPoint : InternalActivityBase
+    {
+        #region Public Constructors
 
-		public InternalTrackingPoint(ActivityBase trackingPoint)
-			: base(trackingPoint as TrackingPoint<T>)
-		{
-			// For any other ActivityBase, the as-cast hands null to the base constructor, and this
-			// check then throws.
-			if (!(trackingPoint is TrackingPoint<T>))
-			{
-				throw new ArgumentException();
-			}
-		}
+        public InternalTrackingPoint(TrackingPoint trackingPoint) : base(trackingPoint) { }
 
-		protected override void CacheMetadata(NativeActivityMetadata metadata)
-		{
-			TrackingPoint<T> tt = ActivityBase as TrackingPoint<T>;
+        /// <summary>
+        /// The base call runs before this check, so a non-TrackingPoint reaches the base
+        /// constructor as null; the ArgumentException follows only if that call returns.
+        /// </summary>
+        public InternalTrackingPoint(ActivityBase trackingPoint)
+            : base(trackingPoint as TrackingPoint)
+        {
+            if (!(trackingPoint is TrackingPoint))
+            {
+                throw new ArgumentException();
+            }
+        }
 
-			foreach (TrackingPointData tpd in tt.TrackingData)
-			{
-				// An entry with no expression is neither bound nor tracked, so the model property
-				// keeps the default value it got from T's constructor.
-				if (tpd.Expression == null)
-				{
-					continue;
-				}
 
-				// A mismatch adds a validation error and leaves Value unbound for that entry.
-				if (tpd.TypeMismatch)
-				{
-					metadata.AddValidationError(new ValidationError(string.Format(
-						CultureInfo.CurrentCulture,
-						SR.TrackingPointTTypeMismatch,
-						ActivityBase.DisplayName,
-						tpd.Name)));
+        #endregion
 
-					continue;
-				}
+        #region Protected Overrides
 
-				// Argument.Create builds an InArgument of the expression's result type, for
-				// example InArgument<int> for an Activity<int>.
-				tpd.Value = Argument.Create(tpd.Expression.ResultType, ArgumentDirection.In) as InArgument;
-				tpd.Value.Expression = tpd.Expression;
+        /// <summary>
+        /// Each TrackingData entry becomes an In argument named by its key, so its value can be
+        /// read in OnEntryComplete.
+        /// </summary>
+        protected override void CacheMetadata(NativeActivityMetadata metadata)
+        {
+            var tp = this.ActivityBase as TrackingPoint;
 
-				// The runtime argument is named after the property, so names must be unique within
-				// one tracking point. The add callback keeps them unique.
-				RuntimeArgument runtimeArgument = new RuntimeArgument(tpd.Name, tpd.Expression.ResultType, ArgumentDirection.In);
+            foreach (var trackingData in tp.TrackingData)
+            {
+                var innerArgument = new RuntimeArgument(trackingData.Key, trackingData.Value.ArgumentType, ArgumentDirection.In);
+                metadata.Bind(trackingData.Value, innerArgument);
+                metadata.AddArgument(innerArgument);
+            }
 
-				metadata.Bind(tpd.Value, runtimeArgument);
+            base.CacheMetadata(metadata);
+        }
 
-				metadata.AddArgument(runtimeArgument);
-			}
+        protected override void OnEntryComplete(NativeActivityContext context, ActivityInstance instance)
+        {
+            var tr = new BusinessProcessRecord();
+            var tp = this.ActivityBase as TrackingPoint;
 
-			base.CacheMetadata(metadata);
-		}
+            // Data.Add rejects duplicate keys, so a TrackingData key equal to one of these four
+            // names throws when the point runs.
+            tr.Data.Add("TrackingPointWorkflowInstanceId", context.WorkflowInstanceId);
+            tr.Data.Add("TrackingPointProcessName", this.ActivityBase.ProcessName);
+            tr.Data.Add("TrackingPointDisplayName", this.ActivityBase.DisplayName);
+            // Local time, not UTC.
+            tr.Data.Add("TrackingPointTimestamp", DateTime.Now);
 
-		protected override void OnEntryComplete(NativeActivityContext context, ActivityInstance instance)
-		{
-			TrackingPoint<T> tt = ActivityBase as TrackingPoint<T>;
+            foreach (var trackingData in tp.TrackingData)
+            {
+                tr.Data.Add(trackingData.Key, trackingData.Value.Get(context));
+            }
 
-			// Activator.CreateInstance<T> requires T to have a public parameterless constructor.
-			// The timestamp is local time, not UTC.
-			var processRecord = new Tracking.BusinessProcessRecord<T>
-			{
-				TrackingPointDisplayName = ActivityBase.DisplayName,
-				TrackingPointProcessName = ActivityBase.ProcessName,
-				TrackingPointTimestamp = DateTime.Now,
-				TrackingPointWorkflowInstanceId = context.WorkflowInstanceId,
-				TrackingPointModel = Activator.CreateInstance<T>()
-			};
+            // The record goes to tracking participants, which select it with a
+            // BusinessProcessQuery.
+            context.Track(tr);
+            
+            base.OnEntryComplete(context, instance);
+        }
 
-			foreach (TrackingPointData tpd in tt.TrackingData)
-			{
-				if (tpd.Expression == null)
-				{
-					continue;
-				}
-
-				// Looks up the property by name on the model's runtime type. Names were already
-				// restricted to T's read/write properties when they were added.
-				PropertyInfo pi = processRecord.TrackingPointModel.GetType().GetProperty(tpd.Name);
-
-				pi.SetValue(processRecord.TrackingPointModel, tpd.Value.Get(context), null);
-			}
-
-			// The record is emitted only after every bound property has been assigned.
-			context.Track(processRecord);
-
-			base.OnEntryComplete(context, instance);
-		}
-	}
+        #endregion
+    }
 }
