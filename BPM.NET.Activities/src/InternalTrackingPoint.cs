@@ -56,11 +56,11 @@ namespace BPM.NET.Activities
 
             // Data.Add rejects duplicate keys, so a TrackingData key equal to one of these four
             // names throws when the point runs.
-            tr.Data.Add("TrackingPointWorkflowInstanceId", context.WorkflowInstanceId);
-            tr.Data.Add("TrackingPointProcessName", this.ActivityBase.ProcessName);
-            tr.Data.Add("TrackingPointDisplayName", this.ActivityBase.DisplayName);
+            tr.Data.Add(BusinessProcessRecord.TrackingPointWorkflowInstanceId, context.WorkflowInstanceId);
+            tr.Data.Add(BusinessProcessRecord.TrackingPointProcessName, this.ActivityBase.ProcessName);
+            tr.Data.Add(BusinessProcessRecord.TrackingPointDisplayName, this.ActivityBase.DisplayName);
             // Local time, not UTC.
-            tr.Data.Add("TrackingPointTimestamp", DateTime.Now);
+            tr.Data.Add(BusinessProcessRecord.TrackingPointTimestamp, DateTime.Now);
 
             foreach (var trackingData in tp.TrackingData)
             {

@@ -300,7 +300,7 @@ namespace BPM.NET.Activities
             var start = this.activitiesOfAllSwimlanes.Where(p => p is Start).Single() as Start;
             // The start's internal id is turned back into its index in internalActivities and
             // internalActivityActions.
-            var childStateIndex = ActivityIdHelper.GetChildStateIndex("0", start.InternalId);
+            var childStateIndex = ActivityIdHelper.GetChildStateIndex(Start.RootId, start.InternalId);
             this.ExecuteOrResumeSwimlane(context, childStateIndex);
         }
 
@@ -316,7 +316,7 @@ namespace BPM.NET.Activities
 
             // A result under root "0" names a finished state whose successors should run next. An
             // empty result is a plain notification that goes to the branch below.
-            if (ActivityIdHelper.IsAncestor("0", executionResult.Result))
+            if (ActivityIdHelper.IsAncestor(Start.RootId, executionResult.Result))
             {
                 var previousState = executionResult.Result;
                 string[] childrenStates = ActivityIdHelper.GetChildrenStates(previousState);
@@ -350,7 +350,7 @@ namespace BPM.NET.Activities
                 {
                     // Each child id maps back to the same index in internalActivities and
                     // internalActivityActions.
-                    var childStateIndex = ActivityIdHelper.GetChildStateIndex("0", childrenStates[index]);
+                    var childStateIndex = ActivityIdHelper.GetChildStateIndex(Start.RootId, childrenStates[index]);
                     var internalActivity = this.internalActivities[childStateIndex];
 
                     if (internalActivity is InternalJoin)
@@ -403,7 +403,7 @@ namespace BPM.NET.Activities
 
                                 if (numBranches == 0)
                                 {
-                                    var childStateIndex = ActivityIdHelper.GetChildStateIndex("0", internalEnd.PrecedingSplit.PartnerJoinInternalId);
+                                    var childStateIndex = ActivityIdHelper.GetChildStateIndex(Start.RootId, internalEnd.PrecedingSplit.PartnerJoinInternalId);
                                     this.ExecuteOrResumeSwimlane(context, childStateIndex);
                                 }
                             }
@@ -509,7 +509,7 @@ namespace BPM.NET.Activities
                     {
                         // The id is built from the state's position in the combined swimlane list,
                         // which is the index used at run time to find its internal activity.
-                        state.InternalId = ActivityIdHelper.GenerateStateId("0", index);
+                        state.InternalId = ActivityIdHelper.GenerateStateId(Start.RootId, index);
                         // The process display name is copied onto the state when its id is
                         // assigned.
                         state.ProcessName = this.DisplayName;

@@ -65,7 +65,7 @@ namespace BPM.NET.Activities.Tracking
 		/// Initializes a new instance of the <see cref="BPM.NET.Activities.Tracking.BusinessProcessRecord"/> class.
 		/// </summary>
 		public BusinessProcessRecord()
-			: base("BPM.NET.Activities.Process")
+			: base(BusinessProcessQuery.DefaultRecordName)
 		{
 		}
 

@@ -12,7 +12,7 @@ namespace BPM.NET.Activities.Tracking
     public sealed class BusinessProcessRecord<T> : CustomTrackingRecord
     {
         public BusinessProcessRecord()
-            : base("BPM.NET.Activities.Process")
+            : base(BusinessProcessQuery.DefaultRecordName)
         {
         }
 
