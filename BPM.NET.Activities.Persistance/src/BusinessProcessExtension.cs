@@ -39,14 +39,10 @@ namespace BPM.NET.Activities.Persistance
         protected override void CollectValues(out IDictionary<XName, object> readWriteValues, out IDictionary<XName, object> writeOnlyValues)
         {
 
-            string historyStr = PersistanceHelper.Serialize<List<HumanTask>>(Tasks);
-
-
-
             writeOnlyValues = null;
 
             readWriteValues = new Dictionary<XName, object>();
-            readWriteValues.Add(xTasks, historyStr);
+            readWriteValues.Add(xTasks, PersistanceHelper.Serialize<List<HumanTask>>(Tasks));
 
 
         }

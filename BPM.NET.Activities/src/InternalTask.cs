@@ -114,9 +114,8 @@ namespace BPM.NET.Activities
                                           DueDate = dueDate
 
                                       };
-            var xmldoc = new XmlDocument();
             // Input is stored serialized inside a CDATA section so the XML can hold it as text.
-            humanTask.Content = xmldoc.CreateCDataSection(PersistanceHelper.Serialize<TIn>(taskDataIn));
+            humanTask.Content = new XmlDocument().CreateCDataSection(PersistanceHelper.Serialize<TIn>(taskDataIn));
             businessProcessExtension.Tasks.Add(humanTask);
             context.SetValue(this.currentTaskId, humanTask.Id);
             // MultipleResume keeps the bookmark after each resume, so reassignments can arrive

@@ -59,7 +59,7 @@ namespace BPM.NET.Activities
         protected override void CacheMetadata(NativeActivityMetadata metadata)
         {
             this.dictionaryTriggerEventTrigger.Clear();
-            TriggerActivityBase triggerActivityBase = ((TriggerActivityBase)this.ActivityBase);
+            TriggerActivityBase triggerActivityBase = (TriggerActivityBase)this.ActivityBase;
             foreach (Trigger trigger in triggerActivityBase.Triggers)
             {
                 // Only triggers with a type and an event become children; others are ignored at

@@ -148,15 +148,13 @@ namespace BPM.NET.Activities
             this.PassNumber++;
             // This pass clears every state listed in a swimlane, including ones no transition
             // reaches, which the transition walk above cannot see.
-            bool checkReached = false;
             this.TraverseStates(
                 (m, states) => Process.ClearStates(metadata, states),
                 (m, state) => Process.ClearTransitions(metadata, state),
                 metadata,
-                checkReached);
+                checkReached: false);
 
             this.PassNumber++;
-            checkReached = false;
             // Ids are assigned here, before reachability is marked, because MarkTransitionsInState
             // derives transition ids from the state id and ValidateTransitions later treats a
             // target with no id as not belonging to the process.
@@ -164,7 +162,7 @@ namespace BPM.NET.Activities
                 this.MarkStatesViaChildren,
                 (m, state) => Process.MarkTransitionsInState(state),
                 metadata,
-                checkReached);
+                checkReached: false);
 
             this.PassNumber++;
             // Only states reached from the single start are marked Reachable. ProcessStates later
@@ -178,7 +176,6 @@ namespace BPM.NET.Activities
             this.TraverseViaTransitions((m, state) => Process.ValidateTransitions(metadata, state), null, metadata);
 
             this.PassNumber++;
-            checkReached = false;
             // ValidateStates skips unreachable states itself. Transitions of states the walk did
             // not reach are checked here, so a stray transition is reported even when its state is
             // unreachable.
@@ -192,7 +189,7 @@ namespace BPM.NET.Activities
                     }
                 },
                 metadata,
-                checkReached);
+                checkReached: false);
 
             this.PassNumber++;
             // This runs last among the walks because it needs Source set on every transition and
@@ -297,7 +294,7 @@ namespace BPM.NET.Activities
         {
             // Single throws unless there is exactly one start. ValidateStateMachine reports that
             // case during metadata caching, so a validated process reaches here with one start.
-            var start = this.activitiesOfAllSwimlanes.Where(p => p is Start).Single() as Start;
+            var start = this.activitiesOfAllSwimlanes.Where(p => p is Start).Single();
             // The start's internal id is turned back into its index in internalActivities and
             // internalActivityActions.
             var childStateIndex = ActivityIdHelper.GetChildStateIndex(Start.RootId, start.InternalId);
@@ -497,7 +494,7 @@ namespace BPM.NET.Activities
             {
                 for (int index = 0; index < states.Count; index++)
                 {
-                    var state = states[index] as ActivityBase;
+                    var state = states[index];
 
                     // if the state does not have an id, then
                     // we need to generate one.  However, if
@@ -539,7 +536,7 @@ namespace BPM.NET.Activities
             {
                 for (int index = 0; index < state.Transitions.Count; index++)
                 {
-                    var transition = state.Transitions[index] as Transition;
+                    var transition = state.Transitions[index];
 
                     // states may be "not reached" due to a
                     // split and join (i.e. ... not reached due to
@@ -558,7 +555,7 @@ namespace BPM.NET.Activities
                 // Trigger transitions are numbered after the ordinary ones. For example, with 2
                 // ordinary transitions, trigger transitions get indexes 2, 3 and so on, so no two
                 // transitions of a state share an id.
-                var index = (state as TriggerActivityBase).Transitions.Count;
+                var index = state.Transitions.Count;
                 foreach (var trigger in (state as TriggerActivityBase).Triggers)
                 {
                     var transition = trigger.Transition;
@@ -714,13 +711,13 @@ namespace BPM.NET.Activities
             var cntStarts = this.activitiesOfAllSwimlanes.Count(p => p is Start);
             if (cntStarts == 1)
             {
-                var start = this.activitiesOfAllSwimlanes.Where(p => p is Start).Single() as Start;
+                var start = this.activitiesOfAllSwimlanes.Where(p => p is Start).Single();
                 stack.Push(start);
 
                 var passNumber = this.PassNumber;
                 while (stack.Count > 0)
                 {
-                    var currentState = stack.Pop() as ActivityBase;
+                    var currentState = stack.Pop();
 
                     // Null targets are skipped here and reported by ValidateTransitions. The
                     // pass-number check stops the walk from looping on cycles and from visiting a

@@ -72,7 +72,7 @@ namespace BPM.NET.Activities
                 // instance.
                 if (this.activites == null)
                 {
-                    var list = new ValidatingCollection<ActivityBase>
+                    this.activites = new ValidatingCollection<ActivityBase>
                     {
                         // disallow null values
                         OnAddValidationCallback = item =>
@@ -86,9 +86,6 @@ namespace BPM.NET.Activities
                             return true;
                         }
                     };
-
-
-                    this.activites = list;
                 }
                 return this.activites;
             }
@@ -100,7 +97,7 @@ namespace BPM.NET.Activities
             {
                 if (this.variables == null)
                 {
-                    var list = new ValidatingCollection<Variable>
+                    this.variables = new ValidatingCollection<Variable>
                     {
                         // disallow null values
                         OnAddValidationCallback = item =>
@@ -112,9 +109,6 @@ namespace BPM.NET.Activities
                             return true;
                         }
                     };
-
-
-                    this.variables = list;
                 }
                 return this.variables;
             }

@@ -217,8 +217,7 @@ namespace BPM.NET.Activities.Persistance.Repository
                 }
             }
 
-            IList<HumanTask> retval = (from p in result select p.HumanTask).ToList();
-            return retval;
+            return (from p in result select p.HumanTask).ToList();
 
 
         }
@@ -301,8 +300,7 @@ namespace BPM.NET.Activities.Persistance.Repository
                 }
             }
 
-            IList<InstanceHumanTasks> retVal = ConvertTbl(result);
-            return retVal;
+            return ConvertTbl(result);
         }
 
         public override IList<InstanceHumanTasks> GetUserTasks(string assignedUser, DateTime? dueDate)
