@@ -27,9 +27,9 @@ namespace BPM.NET.Activities
 
 		protected override void CacheMetadata(NativeActivityMetadata metadata)
 		{
-			TrackingPoint<T> tt = ActivityBase as TrackingPoint<T>;
+			TrackingPoint<T> trackingPoint = ActivityBase as TrackingPoint<T>;
 
-			foreach (TrackingPointData tpd in tt.TrackingData)
+			foreach (TrackingPointData tpd in trackingPoint.TrackingData)
 			{
 				// An entry with no expression is neither bound nor tracked, so the model property
 				// keeps the default value it got from T's constructor.
@@ -69,7 +69,7 @@ namespace BPM.NET.Activities
 
 		protected override void OnEntryComplete(NativeActivityContext context, ActivityInstance instance)
 		{
-			TrackingPoint<T> tt = ActivityBase as TrackingPoint<T>;
+			TrackingPoint<T> trackingPoint = ActivityBase as TrackingPoint<T>;
 
 			// Activator.CreateInstance<T> requires T to have a public parameterless constructor.
 			// The timestamp is local time, not UTC.
@@ -82,7 +82,7 @@ namespace BPM.NET.Activities
 				TrackingPointModel = Activator.CreateInstance<T>()
 			};
 
-			foreach (TrackingPointData tpd in tt.TrackingData)
+			foreach (TrackingPointData tpd in trackingPoint.TrackingData)
 			{
 				if (tpd.Expression == null)
 				{

@@ -225,17 +225,17 @@ namespace BPM.NET.Activities
                     // One action is built per swimlane and shared by all of that swimlane's
                     // activities, so the swimlane's delegate is registered with the metadata only
                     // once.
-                    ActivityAction<string> execSwimlanceAction = null;
+                    ActivityAction<string> execSwimlaneAction = null;
                     foreach (var action in this.internalActivityActions)
                     {
                         if (action != null && action.Handler == swimlane.InternalSwimlane)
                         {
-                            execSwimlanceAction = action;
+                            execSwimlaneAction = action;
                             break;
                         }
                     }
 
-                    if (execSwimlanceAction == null)
+                    if (execSwimlaneAction == null)
                     {
                         var swimlaneInArgument = new DelegateInArgument<string>();
                         // The delegate argument carries the internal id of the activity the
@@ -243,12 +243,12 @@ namespace BPM.NET.Activities
                         // scheduled handler can read it.
                         swimlane.InternalSwimlane.InternalActivityId = swimlaneInArgument;
 
-                        execSwimlanceAction = new ActivityAction<string> { Handler = swimlane.InternalSwimlane, Argument = swimlaneInArgument };
-                        metadata.AddDelegate(execSwimlanceAction);
+                        execSwimlaneAction = new ActivityAction<string> { Handler = swimlane.InternalSwimlane, Argument = swimlaneInArgument };
+                        metadata.AddDelegate(execSwimlaneAction);
                     }
 
                     this.internalActivities.Add(activity.InternalActivity);
-                    this.internalActivityActions.Add(execSwimlanceAction);
+                    this.internalActivityActions.Add(execSwimlaneAction);
                 }
                 else
                 {
@@ -425,7 +425,7 @@ namespace BPM.NET.Activities
             // The two lists are indexed in parallel, so the same index gives the activity and the
             // action of the swimlane that owns it.
             var internalActivity = this.internalActivities[childStateIndex];
-            var execSwimlanceAction = this.internalActivityActions[childStateIndex];
+            var execSwimlaneAction = this.internalActivityActions[childStateIndex];
             ProcessState processState = context.GetValue(processStateVariable);
             if (processState == null)
             {
@@ -445,20 +445,20 @@ namespace BPM.NET.Activities
 
             // Swimlane ids are the counters given out in TraverseSwimlanes ("0", "1", ...), and
             // SwimlanesBookmark is keyed by them.
-            string swimlanceId = (execSwimlanceAction.Handler as InternalSwimlane).InternalId;
+            string swimlaneId = (execSwimlaneAction.Handler as InternalSwimlane).InternalId;
 
             // A swimlane that is still running and waiting on its own bookmark is handed the next
             // activity id through that bookmark. Scheduling its action again would start a second
             // instance of the same swimlane.
-            if (processState.SwimlanesBookmark.ContainsKey(swimlanceId))
+            if (processState.SwimlanesBookmark.ContainsKey(swimlaneId))
             {   // the swimlane has some activities still executing
-                Bookmark bookmark = processState.SwimlanesBookmark[swimlanceId];
+                Bookmark bookmark = processState.SwimlanesBookmark[swimlaneId];
                 context.ResumeBookmark(bookmark, internalActivity.InternalId);
             }
             else
             {
                 context.ScheduleAction(
-                  execSwimlanceAction,
+                  execSwimlaneAction,
                   internalActivity.InternalId,
                   null,
                   null);

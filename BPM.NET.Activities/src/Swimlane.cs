@@ -15,7 +15,7 @@ namespace BPM.NET.Activities
     {
         #region Private Fields
 
-        private Collection<ActivityBase> activites;
+        private Collection<ActivityBase> activities;
         private Collection<Variable> variables;
         private InternalSwimlane internalSwimlane;
         private string displayName;
@@ -70,9 +70,9 @@ namespace BPM.NET.Activities
             {
                 // The list is created on first read and then kept, so callers always get the same
                 // instance.
-                if (this.activites == null)
+                if (this.activities == null)
                 {
-                    this.activites = new ValidatingCollection<ActivityBase>
+                    this.activities = new ValidatingCollection<ActivityBase>
                     {
                         // disallow null values
                         OnAddValidationCallback = item =>
@@ -87,7 +87,7 @@ namespace BPM.NET.Activities
                         }
                     };
                 }
-                return this.activites;
+                return this.activities;
             }
         }
 
