@@ -151,8 +151,7 @@ namespace BPM.NET.Activities
             this.TraverseStates(
                 (m, states) => Process.ClearStates(metadata, states),
                 (m, state) => Process.ClearTransitions(metadata, state),
-                metadata,
-                checkReached: false);
+                metadata);
 
             this.PassNumber++;
             // Ids are assigned here, before reachability is marked, because MarkTransitionsInState
@@ -161,8 +160,7 @@ namespace BPM.NET.Activities
             this.TraverseStates(
                 this.MarkStatesViaChildren,
                 (m, state) => Process.MarkTransitionsInState(state),
-                metadata,
-                checkReached: false);
+                metadata);
 
             this.PassNumber++;
             // Only states reached from the single start are marked Reachable. ProcessStates later
@@ -188,8 +186,7 @@ namespace BPM.NET.Activities
                         Process.ValidateTransitions(m, state);
                     }
                 },
-                metadata,
-                checkReached: false);
+                metadata);
 
             this.PassNumber++;
             // This runs last among the walks because it needs Source set on every transition and
@@ -639,8 +636,7 @@ namespace BPM.NET.Activities
         private void TraverseStates(
             Action<NativeActivityMetadata, Collection<ActivityBase>> actionForStates,
             Action<NativeActivityMetadata, ActivityBase> actionForTransitions,
-            NativeActivityMetadata metadata,
-            bool checkReached)
+            NativeActivityMetadata metadata)
         {
             if (actionForStates != null)
             {
@@ -652,15 +648,12 @@ namespace BPM.NET.Activities
             var passNumber = this.PassNumber;
             foreach (var state in this.activitiesOfAllSwimlanes.Distinct())
             {
-                if (!checkReached || state.Reachable)
-                {
-                    // The state is stamped so a walk in the same pass would skip it.
-                    state.PassNumber = passNumber;
+                // The state is stamped so a walk in the same pass would skip it.
+                state.PassNumber = passNumber;
 
-                    if (actionForTransitions != null)
-                    {
-                        actionForTransitions(metadata, state);
-                    }
+                if (actionForTransitions != null)
+                {
+                    actionForTransitions(metadata, state);
                 }
             }
         }
